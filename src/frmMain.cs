@@ -93,7 +93,7 @@ namespace ROICalibration_noGUI
             }
 
             // The form is built only after the port is open, so a configuration or port error
-            // exits before any window appears.
+            // exits before the form appears.
             InitializeComponent();
         }
 
@@ -255,9 +255,9 @@ namespace ROICalibration_noGUI
 
         #region error handling
         /// <summary>
-        /// Writes the technical text to the log and returns the operator text for the code. Codes 1
-        /// to 7 get the failure prefix, codes 10 to 12 stand alone, any other code yields "[Unknown
-        /// error]".
+        /// Writes the technical text to the log, shows the operator text for the code in an error
+        /// box and returns it. Codes 1 to 7 get the failure prefix, codes 10 to 12 stand alone, any
+        /// other code yields "[Unknown error]".
         /// </summary>
         private string RaiseErrorMessage(string errorMessageLog, int errorCode)
         {
@@ -322,16 +322,18 @@ namespace ROICalibration_noGUI
                     }
             }
             AppendLineToLog(errorMessageLog);
+            MessageBox.Show(result, messageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return result;
 
         }
 
         /// <summary>
-        /// Both arguments go unused here; the call only closes the port, logs the exit line and
-        /// ends the process with exit code 0.
+        /// Logs and shows the error as RaiseErrorMessage does, then closes the port, logs the exit
+        /// line and ends the process with exit code 0.
         /// </summary>
         private void ExitWithErrorMessage(string errorMessageLog, int errorCode)
         {
+            RaiseErrorMessage(errorMessageLog, errorCode);
             ExitCleanly();
         }
         #endregion
