@@ -19,7 +19,7 @@ namespace ROICalibration_noGUI
             // port name in frmMain.
             if (args.Length != 1)
             {
-                MessageBox.Show("Error", "Args Incompatible", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Args Incompatible", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 System.Environment.Exit(-1);
             }
             else
@@ -27,7 +27,7 @@ namespace ROICalibration_noGUI
                 mode = args[0];
                 if (!(mode == "0" | mode == "1"))
                 {
-                    MessageBox.Show("Error", "Args Incompatible", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("Args Incompatible", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     System.Environment.Exit(-1);
                 }
             }

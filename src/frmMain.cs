@@ -63,7 +63,7 @@ namespace ROICalibration_noGUI
             else
             {
                 portName = "";
-                MessageBox.Show("Error", "Args not compatible", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Args not compatible", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Environment.Exit(-1);
             }
 

@@ -65,7 +65,7 @@ exited()
     check "$1: exit line, code 0" '[ $rc = 0 ] && [[ $log == *"*** ROI Calibration uart control program EXITS ***" ]]'
 }
 
-title="Args Incompatible"
+title="Error"
 for args in "" "2"
 do
     fresh
