@@ -46,9 +46,6 @@ namespace ROICalibration_noGUI
         public frmMain(string mode)
         {
 
-            // The UART mode
-            string modeFT = mode;
-
             string portName;
 
             logFilePath = "roi_calibration_log.txt";
@@ -56,9 +53,9 @@ namespace ROICalibration_noGUI
 
             AppendLineToLog("*** ROI Calibration uart control program starts ***", true);
 
-            if (modeFT == "0")
+            if (mode == "0")
                 portName = retrieveValueFromConfigFile("serialPortNameAdvantech");
-            else if (modeFT == "1")
+            else if (mode == "1")
                 portName = retrieveValueFromConfigFile("serialPortNameCongatec");
             else
             {
