@@ -132,11 +132,11 @@ namespace ROICalibration_noGUI
                     serialPort.WriteArrayToSerialPort(requestROIStart_part2);
 
                     // we wait while the serial port has not received a payload, or a very con-considerable timeout is met
-                    var counter = GetTimeInMs();
+                    var waitStart = GetTimeInMs();
                     // Single & evaluates both operands, so the clock is read on every pass; the
                     // loop ends once at least 6 payload bytes are in or 90000 ms have passed,
                     // whichever comes first.
-                    while (serialPort.incomingSerialData_payloadIndex < 6 & ((GetTimeInMs() - counter)) < obvolixVisionTimeout)
+                    while (serialPort.incomingSerialData_payloadIndex < 6 & (GetTimeInMs() - waitStart) < obvolixVisionTimeout)
           
                     {
                         // Shown runs on the UI thread, so DoEvents keeps the full-screen form
