@@ -209,15 +209,15 @@ namespace ROICalibration_noGUI
                 // Each of the three accepted status digits has exactly one valid pair of check
                 // bytes, so the check is a fixed lookup rather than a computed CRC16; a new status
                 // value needs its own pair added here.
-                if (!  ((serialPort.incomingSerialData_payload[3] == (byte)'0' &
-                         serialPort.incomingSerialData_payload[4] == (byte)'('&
+                if (!  ((serialPort.incomingSerialData_payload[3] == '0' &
+                         serialPort.incomingSerialData_payload[4] == 0x28 &
                         serialPort.incomingSerialData_payload[5] == 0x0 )|
 
 
-                         ( serialPort.incomingSerialData_payload[3] == (byte)'1'&
+                         ( serialPort.incomingSerialData_payload[3] == '1' &
                           serialPort.incomingSerialData_payload[4] == 0x2b & 
                           serialPort.incomingSerialData_payload[5] == 0x83)|
-                         (serialPort.incomingSerialData_payload[3] == (byte)'2'&
+                         (serialPort.incomingSerialData_payload[3] == '2' &
                          serialPort.incomingSerialData_payload[4] == 0xab &
                         serialPort.incomingSerialData_payload[5] == 0x81)
                     )
