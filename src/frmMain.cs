@@ -149,12 +149,12 @@ namespace ROICalibration_noGUI
                     // change while they are being checked.
                     serialPort.StopListeningForPayload();
 
-                    bool OperationSucceeded;
+                    bool operationSucceeded;
 
-                    (OperationSucceeded, _) = HandleAnswerOrTimeout();
+                    (operationSucceeded, _) = HandleAnswerOrTimeout();
 
                     this.Hide();
-                    if (OperationSucceeded)
+                    if (operationSucceeded)
                     {
                         MessageBox.Show(strings.roiSuccessMessage, messageBoxTitle);
 
